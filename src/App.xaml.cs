@@ -41,7 +41,7 @@ public partial class App : Application
         // The folder is created before the login window opens, so the window can look inside the
         // chosen vault root.
         Directory.CreateDirectory(vaultRoot);
-        var loginWindow = new LoginWindow(allowChangeInLoginWindow: false);
+        var loginWindow = new LoginWindow(allowChangeInLoginWindow: false, vaultRoot);
         // On cancel nothing is changed: settings, the database password and the repositories keep
         // pointing at the previous vault.
         if (!WaitForVaultLoginAccepted(loginWindow))
@@ -210,7 +210,7 @@ public partial class App : Application
         {
             try
             {
-                VaultFolderProtection.ApplyProtection(s.VaultRootPath, deep: true);
+                VaultFolderProtection.ApplyProtection(s.VaultRootPath, lockdown: true);
             }
             catch (Exception)
             {
@@ -218,7 +218,7 @@ public partial class App : Application
                 {
                     // One retry, with any second failure ignored, so a locking error never stops
                     // the exit.
-                    VaultFolderProtection.ApplyProtection(s.VaultRootPath, deep: true);
+                    VaultFolderProtection.ApplyProtection(s.VaultRootPath, lockdown: true);
                 }
                 catch
                 {

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Torrerio.Arsip.App.Localization;
+using Torrerio.Arsip.App.Views.HumanCapital;
 using Torrerio.Arsip.App.Views.Pages;
 using Torrerio.Arsip.App.Views.Windows;
 using Torrerio.Arsip.Vault.Services;
@@ -55,7 +56,7 @@ public partial class MainWindow : Window
 
             if (!string.IsNullOrEmpty(App.Settings.VaultRootPath))
             {
-                VaultFolderProtection.ApplyProtection(App.Settings.VaultRootPath, deep: true);
+                VaultFolderProtection.ApplyProtection(App.Settings.VaultRootPath, lockdown: true);
                 locked = true;
             }
 

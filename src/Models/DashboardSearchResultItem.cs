@@ -12,3 +12,9 @@ public sealed class DashboardSearchResultItem
     public required string CategoryId { get; init; }
     public required string FullPath { get; init; }
 }
+
+public enum DashboardSearchHitKind
+{
+    Folder,
+    File
+}

@@ -17,3 +17,15 @@ public static class DokumenViewModeHelper
     /// </summary>
     public static string ToSettingsString(DokumenViewMode m) => m.ToString();
 }
+
+public enum DokumenViewMode
+{
+    Details,
+    List,
+    SmallIcons,
+    MediumIcons,
+    LargeIcons,
+    ExtraLargeIcons,
+    Tiles,
+    Content
+}

@@ -25,3 +25,10 @@ public sealed class ImportDirectoryProgress
     /// <summary>Total bytes for the current file.</summary>
     public long CurrentFileBytesTotal { get; init; }
 }
+
+public enum ImportDirectoryPhase
+{
+    Scanning,
+    Counting,
+    Importing
+}

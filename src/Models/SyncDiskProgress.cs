@@ -12,3 +12,11 @@ public sealed class SyncDiskProgress
     public int SkippedSoFar { get; init; }
     public string? CurrentPath { get; init; }
 }
+
+public enum SyncDiskPhase
+{
+    Preparing,
+    MappingFolders,
+    Counting,
+    Registering
+}

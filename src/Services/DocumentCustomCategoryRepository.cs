@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Torrerio.Arsip.App.Models;

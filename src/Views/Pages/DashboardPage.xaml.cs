@@ -78,7 +78,7 @@ public partial class DashboardPage : Page
             App.Documents.GetDashboardSummaryCounts();
         int customReg = App.CustomCategories.CountRegisteredWithFolderOnDisk();
         (int tugas, IReadOnlyList<DashboardAgendaPreview> agenda) =
-            App.Tugas.GetDashboardTaskSummary(limitAgenda: 6, prefsReminderMaxRows: 21);
+            App.Tugas.GetDashboardTaskSummary(maxAgenda: 6, lookAheadDays: 21);
         return new RingkasanDashboardData
         {
             Docs = docs,
@@ -212,7 +212,7 @@ public partial class DashboardPage : Page
     {
         Vault.Services.VaultFolderProtection.ApplyProtection(
             App.Settings.VaultRootPath,
-            lockFolder: true);
+            lockdown: true);
         // Status is re-read from the folder rather than assumed, so the shown state follows
         // whatever ApplyProtection actually achieved.
         UpdateSecurityStatus();
@@ -222,7 +222,7 @@ public partial class DashboardPage : Page
     {
         Vault.Services.VaultFolderProtection.ApplyProtection(
             App.Settings.VaultRootPath,
-            lockFolder: false);
+            lockdown: false);
         UpdateSecurityStatus();
     }
 

@@ -596,7 +596,7 @@ public partial class DokumenListPage : Page
         }
     }
 
-    private static StackPanel CreateFolderHeader(string displayName)
+    internal static StackPanel CreateFolderHeader(string displayName)
     {
         var panel = new StackPanel
         {
@@ -2441,7 +2441,7 @@ public partial class DokumenListPage : Page
             return;
         }
 
-        var dlgFile = new Views.Windows.MoveToFolderDialog(title, fileCategory, copyMode: true, catRootLabel)
+        var dlgFile = new Views.Windows.MoveToFolderDialog(title, fileCategory, isCopy: true, catRootLabel)
         {
             Owner = owner
         };
@@ -2786,7 +2786,7 @@ public partial class DokumenListPage : Page
             return;
         }
 
-        var dlgFile = new Views.Windows.MoveToFolderDialog(title, fileCategory, copyMode: false, catRootLabel)
+        var dlgFile = new Views.Windows.MoveToFolderDialog(title, fileCategory, isCopy: false, catRootLabel)
         {
             Owner = owner
         };

@@ -1,6 +1,7 @@
 namespace Torrerio.Arsip.App.Views.Pages;
 
 using Models;
+using Localization = Torrerio.Arsip.App.Localization;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -276,7 +277,7 @@ public partial class DokumenDashboardPage : Page
         try
         {
             // A folder that no longer exists is silently ignored, and so is a missing file.
-            if (hit.Kind == DashboardSearchItemKind.Folder)
+            if (hit.Kind == DashboardSearchHitKind.Folder)
             {
                 if (Directory.Exists(hit.FullPath))
                 {
