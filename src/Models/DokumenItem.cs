@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Torrerio.Arsip.App.Models;
 
 public sealed class DokumenItem
@@ -17,4 +19,15 @@ public sealed class DokumenItem
 
     /// <summary>True untuk baris folder virtual di daftar Pustaka Dokumen.</summary>
     public bool IsFolder { get; init; }
+
+    /// <summary>Nama seperti ditampilkan: tanpa ekstensi bila pengaturan "Ekstensi" dimatikan.</summary>
+    public string TampilNama =>
+        IsFolder || App.Settings.ShowFileExtensions || Path.GetFileNameWithoutExtension(Nama).Length == 0
+            ? Nama
+            : Path.GetFileNameWithoutExtension(Nama);
+
+    public string JenisTampil => TipeFile;
+    public string UkuranTampil => Ukuran;
+    public string TanggalDiubahTampil => Diperbarui;
+    public string KategoriTampil => LokasiFolder;
 }
