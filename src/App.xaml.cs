@@ -36,7 +36,7 @@ public partial class App : Application
     /// </summary>
     public static event EventHandler? VaultRootChanged;
 
-    public static void ReinitializeDataLayer(string vaultRoot)
+    public static bool ReinitializeDataLayer(string vaultRoot)
     {
         // The folder is created before the login window opens, so the window can look inside the
         // chosen vault root.
@@ -46,7 +46,7 @@ public partial class App : Application
         // pointing at the previous vault.
         if (!WaitForVaultLoginAccepted(loginWindow))
         {
-            return;
+            return false;
         }
 
         TemporaryPassword = null;
@@ -64,6 +64,7 @@ public partial class App : Application
         // through the Closed path instead.
         loginWindow.Close();
         VaultRootChanged?.Invoke(null, EventArgs.Empty);
+        return true;
     }
 
     protected override void OnStartup(StartupEventArgs e)

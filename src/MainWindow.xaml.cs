@@ -21,6 +21,12 @@ public partial class MainWindow : Window
         InitializeComponent();
         RootFrame.Navigated += RootFrame_Navigated;
         Loaded += OnMainWindowLoaded;
+        // Open pages hold data of the previous vault; the login page stays in place.
+        App.VaultRootChanged += (_, _) =>
+        {
+            if (RootFrame.Content is not LoginPage)
+                RootFrame.Navigate(new DashboardPage());
+        };
     }
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)

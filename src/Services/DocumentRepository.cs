@@ -1019,7 +1019,7 @@ VALUES ($id, $utc);";
                 {
                     progress.Report(new ImportDirectoryProgress
                     {
-                        Phase = ImportDirectoryPhase.Counting,
+                        Phase = ImportDirectoryPhase.Scanning,
                         CountingFilesFound = countingScanned,
                         TotalFiles = 0
                     });

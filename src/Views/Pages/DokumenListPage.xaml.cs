@@ -1440,6 +1440,8 @@ public partial class DokumenListPage : Page
         {
             Owner = owner
         };
+        using var cts = new CancellationTokenSource();
+        progressWin.CancelSource = cts;
         progressWin.Show();
 
         void HideProgressAndActivateOwner()
@@ -1453,7 +1455,7 @@ public partial class DokumenListPage : Page
         {
             var progress = new Progress<ImportDirectoryProgress>(p => progressWin.Apply(p));
             (int imported, int skipped) =
-                await Task.Run(() => App.Documents.ImportDirectory(rootPath, _jenis, _folderId, progress));
+                await Task.Run(() => App.Documents.ImportDirectory(rootPath, _jenis, _folderId, progress, cts.Token));
 
             // The tree is rebuilt with no restore set, so the selection returns to the root. The
             // folder ID used for this import was read before the rebuild.
@@ -1810,13 +1812,17 @@ public partial class DokumenListPage : Page
         }
 
         string? first = null;
+        bool seen = false;
         foreach (DokumenItem it in sel)
         {
             // A folder item is its own target. A file item maps to the folder that holds it, which
             // is null for files at the category root.
             string? fid = it.IsFolder ? it.Id : App.Documents.TryGetFolderIdForDocument(it.Id);
-            if (first == null)
+            if (!seen)
+            {
                 first = fid;
+                seen = true;
+            }
             else if (!FolderIdsEqual(first, fid))
             {
                 errorMessage = "Pilih hanya berkas/folder dari satu folder vault (pencarian).";
@@ -2173,7 +2179,7 @@ public partial class DokumenListPage : Page
         // the folder shown in the tree.
         string? folderForImport = ctxItem.IsFolder
             ? _folderId
-            : (string.IsNullOrEmpty(SearchBox.Text.Trim())
+            : (!IsFavoritesView && string.IsNullOrEmpty(SearchBox.Text.Trim())
                 ? _folderId
                 : App.Documents.TryGetFolderIdForDocument(ctxItem.Id));
 
@@ -3072,15 +3078,12 @@ public partial class DokumenListPage : Page
     }
 
     /// <summary>
-    /// This walks the visual tree. Ancestors that are not yet realised, such as those under a
-    /// collapsed parent, are not expanded.
+    /// Walks the logical parents, so ancestors of a freshly rebuilt tree expand before they are
+    /// realised.
     /// </summary>
     private static void ExpandTreeViewParents(TreeViewItem item)
     {
-        for (DependencyObject? parent = VisualTreeHelper.GetParent(item); parent != null; parent = VisualTreeHelper.GetParent(parent))
-        {
-            if (parent is TreeViewItem tv)
-                tv.IsExpanded = true;
-        }
+        for (var tv = item.Parent as TreeViewItem; tv != null; tv = tv.Parent as TreeViewItem)
+            tv.IsExpanded = true;
     }
 }

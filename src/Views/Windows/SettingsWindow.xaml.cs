@@ -139,7 +139,8 @@ public partial class SettingsWindow : Window
             App.Settings.VaultConfigured = true;
             SettingsService.Save(App.Settings);
             Loc.SetLanguageFromSettings(App.Settings);
-            App.ReinitializeDataLayer(vaultTarget);
+            if (!App.ReinitializeDataLayer(vaultTarget))
+                return;
             PathBox.Text = vaultTarget;
             ApplyLocalization();
             MessageBox.Show(this, Loc.Settings_FactoryResetOk, Loc.Msg_AppName, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -202,7 +203,8 @@ public partial class SettingsWindow : Window
         {
             // Only the data layer is switched to the new folder here; this method never assigns
             // VaultRootPath itself.
-            App.ReinitializeDataLayer(chosen);
+            if (!App.ReinitializeDataLayer(chosen))
+                return;
             MessageBox.Show(this, Loc.Settings_VaultLocationOk, Loc.Msg_AppName, MessageBoxButton.OK, MessageBoxImage.Information);
             DialogResult = true;
         }
