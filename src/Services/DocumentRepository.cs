@@ -1298,8 +1298,7 @@ WHERE id = $id AND category = $cat;";
             throw new InvalidOperationException("Gagal memperbarui dokumen.");
         }
 
-        // The result reports the original file name for both names. For a copy, the stored leaf
-        // may actually carry a uniqueness suffix.
+        // A move never renames, so both names are the original file name.
         return new DocumentFolderOperationResult(false, fileName, fileName);
     }
 
@@ -1358,7 +1357,7 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
         cmd.Parameters.AddWithValue("$c", createdUtc);
         cmd.Parameters.AddWithValue("$fid", targetFolderId ?? (object)DBNull.Value);
         cmd.ExecuteNonQuery();
-        return new DocumentFolderOperationResult(false, fileName, fileName);
+        return new DocumentFolderOperationResult(!string.Equals(copyLeaf, fileName, StringComparison.Ordinal), copyLeaf, fileName);
     }
 
     /// <summary>Berkas di folder-folder yang dicantumkan saja (satu kategori).</summary>
