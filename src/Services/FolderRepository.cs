@@ -292,12 +292,33 @@ public sealed class FolderRepository
             try
             {
                 Directory.Move(oldDir, newDir);
+                UpdateStoredPathsUnder(c, category, segment, oldRel, newRel);
             }
             catch (IOException)
             {
                 // Nama baru tetap tersimpan di metadata; kegagalan memindahkan direktori tidak menghentikan pengguna.
             }
         }
+    }
+
+    /// <summary>
+    /// After a folder's directory moved, points the stored paths of the files under it at the new
+    /// place. Paths are compared with case folded and both separators alike, as the document
+    /// repository's normalized path lookup does.
+    /// </summary>
+    private static void UpdateStoredPathsUnder(SqliteConnection c, string category, string segment, string oldRel, string newRel)
+    {
+        using var upd = c.CreateCommand();
+        upd.CommandText = """
+            UPDATE documents
+            SET stored_relative_path = $new || substr(stored_relative_path, length($old) + 1)
+            WHERE category = $cat
+              AND lower(replace(substr(stored_relative_path, 1, length($old)), char(92), '/')) = lower(replace($old, char(92), '/'));
+            """;
+        upd.Parameters.AddWithValue("$old", Path.Combine("files", segment, oldRel) + Path.DirectorySeparatorChar);
+        upd.Parameters.AddWithValue("$new", Path.Combine("files", segment, newRel) + Path.DirectorySeparatorChar);
+        upd.Parameters.AddWithValue("$cat", category);
+        upd.ExecuteNonQuery();
     }
 
     /// <summary>
@@ -545,6 +566,7 @@ public sealed class FolderRepository
                 try
                 {
                     Directory.Move(oldDir, newDir);
+                    UpdateStoredPathsUnder(c, category, segment, oldRel, newRel);
                 }
                 catch (IOException)
                 {
