@@ -53,6 +53,10 @@ public partial class LoginWindow : Window
 
     void Buka_Click(object sender, RoutedEventArgs e)
     {
+        // The lock applied on exit denies reading the vault's files, so it is lifted before opening.
+        if (VaultFolderProtection.IsFolderLocked(_vaultRoot))
+            VaultFolderProtection.ApplyProtection(_vaultRoot);
+
         var isProtected = VaultKeyManager.IsVaultProtected(_vaultRoot);
         string? typed = null;
         if (isProtected || _allowChangeInLoginWindow)
