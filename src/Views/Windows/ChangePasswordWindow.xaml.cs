@@ -30,7 +30,7 @@ public partial class ChangePasswordWindow : Window
         var gantiNama = username != App.Settings.Username;
 
         string? error = null;
-        if (!PasswordHasher.Verify(CurrentBox.Password, App.Settings.PasswordHash ?? ""))
+        if (!AppAuth.IsLoginPassword(CurrentBox.Password))
             error = Loc.ChangePassword_ErrCurrent;
         else if (username.Length == 0)
             error = Loc.ChangeUsername_ErrEmpty;
