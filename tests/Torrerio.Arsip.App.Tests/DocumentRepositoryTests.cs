@@ -112,6 +112,28 @@ public sealed class DocumentRepositoryTests
     }
 
     [Fact]
+    public void DeleteManyReportsEachFileAndStopsWhenCancelled()
+    {
+        using var v = new TestVault();
+        v.Docs.ImportFiles([v.Source("a.txt"), v.Source("b.txt"), v.Source("c.txt")], "Lainnya", null);
+        var reports = new List<DeleteBatchProgress>();
+        v.Docs.DeleteMany(
+            [v.PathIn("Lainnya", null, "a.txt"), v.PathIn("Lainnya", null, "b.txt")],
+            new SyncProgress<DeleteBatchProgress>(reports.Add));
+        Assert.Equal(["1/2 a.txt", "2/2 b.txt"], reports.Select(p => $"{p.Current}/{p.Total} {p.DetailName}"));
+        Assert.Equal(["c.txt"], v.Names("Lainnya", null));
+
+        Assert.Throws<OperationCanceledException>(() =>
+            v.Docs.DeleteMany([v.PathIn("Lainnya", null, "c.txt")], null, new CancellationToken(true)));
+        Assert.True(File.Exists(v.PathIn("Lainnya", null, "c.txt")));
+    }
+
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+
+    [Fact]
     public void FavouritesAddListRemove()
     {
         using var v = new TestVault();

@@ -2613,7 +2613,7 @@ public partial class DokumenListPage : Page
     }
 
     /// <summary>Hapus beberapa berkas (berkas saja atau folder saja dalam seleksi).</summary>
-    private void KonfirmasiHapusBeberapa(IReadOnlyList<DokumenItem> items)
+    private async void KonfirmasiHapusBeberapa(IReadOnlyList<DokumenItem> items)
     {
         if (!TrialGate.EnsureActivatedOrWarn(Window.GetWindow(this)))
             return;
@@ -2677,16 +2677,35 @@ public partial class DokumenListPage : Page
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
+
+        Window? owner = Window.GetWindow(this);
+        var progressWin = new ImportProgressWindow("Menghapus berkas")
+        {
+            Owner = owner
+        };
+        using var cts = new CancellationTokenSource();
+        progressWin.CancelSource = cts;
+        progressWin.Show();
+
+        Exception? gagal = null;
         try
         {
-            foreach (DokumenItem f in files)
-                App.Documents.Delete(f.Id);
-            MuatUlang();
+            var progress = new Progress<DeleteBatchProgress>(p => progressWin.ApplyDelete(p));
+            List<string> ids = files.Select(f => f.Id).ToList();
+            await Task.Run(() => App.Documents.DeleteMany(ids, progress, cts.Token));
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Penghapusan gagal:\n" + ex.Message, "Torrerio Arsip", MessageBoxButton.OK, MessageBoxImage.Error);
+            gagal = ex;
         }
+
+        // The files deleted before a failure or a cancel are gone, so the list is reloaded either way.
+        progressWin.AllowClose = true;
+        progressWin.Close();
+        owner?.Activate();
+        MuatUlang();
+        if (gagal != null)
+            MessageBox.Show(owner, "Penghapusan gagal:\n" + gagal.Message, "Torrerio Arsip", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
     /// <summary>Folder teratas dalam seleksi: buang folder yang leluhurnya ikut terpilih agar tidak dihapus dua kali.</summary>
