@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows;
 using Torrerio.Arsip.App.Services;
 using Torrerio.Arsip.Vault.Services;
@@ -23,8 +24,12 @@ public partial class LoginWindow : Window
     public LoginWindow(bool allowChangeInLoginWindow, string? vaultRoot = null)
     {
         InitializeComponent();
-        _allowChangeInLoginWindow = allowChangeInLoginWindow;
         _vaultRoot = vaultRoot ?? Torrerio.Arsip.App.App.Settings.VaultRootPath;
+        // The lock applied on exit denies reading the vault's files, so it is lifted before opening.
+        if (VaultFolderProtection.IsFolderLocked(_vaultRoot))
+            VaultFolderProtection.ApplyProtection(_vaultRoot);
+        // A vault.db made without a password stays without one; only a new vault gets a password.
+        _allowChangeInLoginWindow = allowChangeInLoginWindow && !File.Exists(Path.Combine(_vaultRoot, "vault.db"));
         VaultPathBox.Text = _vaultRoot;
 
         if (VaultKeyManager.IsVaultProtected(_vaultRoot))
@@ -53,10 +58,6 @@ public partial class LoginWindow : Window
 
     void Buka_Click(object sender, RoutedEventArgs e)
     {
-        // The lock applied on exit denies reading the vault's files, so it is lifted before opening.
-        if (VaultFolderProtection.IsFolderLocked(_vaultRoot))
-            VaultFolderProtection.ApplyProtection(_vaultRoot);
-
         var isProtected = VaultKeyManager.IsVaultProtected(_vaultRoot);
         string? typed = null;
         if (isProtected || _allowChangeInLoginWindow)
