@@ -207,7 +207,9 @@ public partial class MainWindow : Window
 
         ApplyLocalization();
         ApplyTrialChrome();
-        ApplyVaultPasswordMenuVisibility();
+        // On the login page the certificate entry stays hidden, as RootFrame_Navigated left it.
+        if (RootFrame.Content is not LoginPage)
+            ApplyVaultPasswordMenuVisibility();
 
         if (window.PerformedFactoryReset)
         {
