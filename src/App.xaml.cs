@@ -41,7 +41,8 @@ public partial class App : Application
         // The folder is created before the login window opens, so the window can look inside the
         // chosen vault root.
         Directory.CreateDirectory(vaultRoot);
-        var loginWindow = new LoginWindow(allowChangeInLoginWindow: false, vaultRoot);
+        // As at startup, a new vault without a password may get one in the login window.
+        var loginWindow = new LoginWindow(allowChangeInLoginWindow: !VaultKeyManager.IsVaultProtected(vaultRoot), vaultRoot);
         // On cancel nothing is changed: settings, the database password and the repositories keep
         // pointing at the previous vault.
         if (!WaitForVaultLoginAccepted(loginWindow))

@@ -1419,6 +1419,14 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
             throw new ArgumentException("Nama berkas tidak boleh kosong.");
         }
 
+        foreach (var invalid in Path.GetInvalidFileNameChars())
+        {
+            if (newOriginalFileName.Contains(invalid))
+            {
+                throw new ArgumentException($"Nama berkas tidak boleh mengandung karakter: {invalid}");
+            }
+        }
+
         var vaultFull = Path.GetFullPath(_vaultRoot);
 
         using var conn = new SqliteConnection(_connectionString);
@@ -2259,6 +2267,7 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
     {
         cancellationToken.ThrowIfCancellationRequested();
         var buffer = ArrayPool<byte>.Shared.Rent(BulkTransferBufferSizeBytes);
+        var created = false;
         try
         {
             using var src = new FileStream(
@@ -2277,6 +2286,7 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
                 FileShare.None,
                 BulkTransferBufferSizeBytes,
                 FileOptions.SequentialScan);
+            created = true;
 
             long bytesRead = 0;
             var reportedToProgress = 0L;
@@ -2300,6 +2310,12 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
             }
 
             bytesReadProgress?.Report(bytesRead);
+        }
+        catch when (created)
+        {
+            // A copy cut short by a cancel or a read error leaves no truncated file in the vault.
+            File.Delete(destPath);
+            throw;
         }
         finally
         {

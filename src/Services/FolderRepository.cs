@@ -213,9 +213,9 @@ public sealed class FolderRepository
             oldName = r.GetString(1);
         }
 
-        // Returns early even for a change of case only, so "kuliah" to "Kuliah" leaves the stored
-        // name untouched.
-        if (string.Equals(trimmed, oldName, StringComparison.OrdinalIgnoreCase))
+        // Only the very same name returns early; a change of case only, such as "kuliah" to
+        // "Kuliah", is stored.
+        if (string.Equals(trimmed, oldName, StringComparison.Ordinal))
         {
             return;
         }
@@ -342,6 +342,7 @@ public sealed class FolderRepository
         var leafParentRel = VaultStoragePaths.BuildFolderRelativePath(folderId, all);
         var leafDir = VaultStoragePaths.GetFilesDirectoryForFolder(_vaultRoot, segment, leafParentRel);
 
+        var filesToDelete = new List<string>();
         using (var c = new SqliteConnection(_connectionString))
         {
             c.Open();
@@ -384,8 +385,8 @@ public sealed class FolderRepository
                             toDel.Add((r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1)));
                         }
 
-                        // Files are deleted from disk inside the transaction, so a later rollback
-                        // restores the rows but not these files.
+                        // Files are deleted from disk only after the commit, so a rollback keeps
+                        // both the rows and their files.
                         foreach (var (id, rel) in toDel)
                         {
                             using (var del = c.CreateCommand())
@@ -398,17 +399,7 @@ public sealed class FolderRepository
 
                             if (!string.IsNullOrEmpty(rel))
                             {
-                                var full = Path.Combine(_vaultRoot, rel);
-                                try
-                                {
-                                    if (File.Exists(full))
-                                    {
-                                        File.Delete(full);
-                                    }
-                                }
-                                catch
-                                {
-                                }
+                                filesToDelete.Add(Path.Combine(_vaultRoot, rel));
                             }
                         }
                     }
@@ -440,6 +431,20 @@ public sealed class FolderRepository
 
                 error = ex.Message;
                 return false;
+            }
+
+            foreach (var full in filesToDelete)
+            {
+                try
+                {
+                    if (File.Exists(full))
+                    {
+                        File.Delete(full);
+                    }
+                }
+                catch
+                {
+                }
             }
 
             if (Directory.Exists(leafDir))

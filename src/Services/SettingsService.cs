@@ -69,13 +69,15 @@ public static class SettingsService
         }
         catch
         {
+            // The unreadable file is not saved over here, so cancelling the setup that follows
+            // keeps its vault path, account and activation.
             var fallback = new AppSettings
             {
                 VaultRootPath = VaultPathHelper.GetSuggestedVaultPath(),
                 VaultConfigured = false,
-                IsActivated = false
+                IsActivated = false,
+                PasswordHash = PasswordHasher.HashPassword(DefaultLoginPassword)
             };
-            EnsurePasswordHash(fallback);
             return fallback;
         }
     }

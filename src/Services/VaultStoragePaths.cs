@@ -8,15 +8,15 @@ namespace Torrerio.Arsip.App.Services;
 public static class VaultStoragePaths
 {
     /// <summary>
-    /// Every character not allowed in a file name becomes '_'; a name that is blank afterwards
-    /// becomes "folder", e.g. "a/b" becomes "a_b".
+    /// Every character not allowed in a file name becomes '_'; a name that is blank or only dots
+    /// afterwards becomes "folder", e.g. "a/b" becomes "a_b" and ".." becomes "folder".
     /// </summary>
     public static string SanitizePathSegment(string name)
     {
         var t = name.Trim();
         foreach (var c in Path.GetInvalidFileNameChars())
             t = t.Replace(c, '_');
-        return string.IsNullOrWhiteSpace(t) ? "folder" : t;
+        return string.IsNullOrWhiteSpace(t) || t.Trim('.').Length == 0 ? "folder" : t;
     }
 
     /// <summary>Segmen direktori fisik untuk satu kategori (kategori kustom memakai nama user).</summary>
@@ -93,9 +93,12 @@ public static class VaultStoragePaths
         var ext = Path.GetExtension(desiredSafeFileName);
         var core = Path.GetFileNameWithoutExtension(desiredSafeFileName);
         // For a name such as ".env", GetFileNameWithoutExtension is empty, so the whole name
-        // becomes the core.
+        // becomes the core and no extension is added after the number.
         if (string.IsNullOrEmpty(core))
+        {
             core = desiredSafeFileName;
+            ext = "";
+        }
 
         var candidate = desiredSafeFileName;
         if (!File.Exists(Path.Combine(destDirectory, candidate)))

@@ -38,6 +38,18 @@ public sealed class DocumentRepositoryTests
     }
 
     [Fact]
+    public void CancelledImportLeavesNoPartFile()
+    {
+        using var v = new TestVault();
+        var big = v.Source("besar.bin", new string('x', 1_000_000));
+        using var cts = new CancellationTokenSource();
+
+        Assert.Throws<OperationCanceledException>(() => v.Docs.ImportFile(
+            big, "Lainnya", null, cts.Token, fileBytesReadProgress: new SyncProgress<long>(_ => cts.Cancel())));
+        Assert.Empty(v.Names("Lainnya", null));
+    }
+
+    [Fact]
     public void MoveFileToFolder()
     {
         using var v = new TestVault();

@@ -1,3 +1,6 @@
+using Microsoft.Data.Sqlite;
+using Torrerio.Arsip.App.Services;
+
 namespace Torrerio.Arsip.App.Tests;
 
 [Collection(VaultCollection.Name)]
@@ -14,6 +17,9 @@ public sealed class FolderRepositoryTests
         Assert.Equal(kuliah, v.Folders.ListFolders("Lainnya").Single(f => f.Id == sem).ParentId);
         Assert.Throws<ArgumentException>(() => v.Folders.CreateFolder("a/b", null, "Lainnya"));
         Assert.Throws<ArgumentException>(() => v.Folders.CreateFolder("  ", null, "Lainnya"));
+        // A name of dots only stays inside the category folder.
+        var dots = v.Folders.CreateFolder("..", null, "Lainnya");
+        Assert.Equal(Path.Combine(v.Root, "files", "Lainnya", "folder"), v.Folders.GetFolderFilesDirectory("Lainnya", dots));
     }
 
     [Fact]
@@ -99,6 +105,26 @@ public sealed class FolderRepositoryTests
         Assert.Equal(0, v.Docs.CountInCategory("Lainnya"));
         Assert.False(v.Folders.TryDeleteFolder(kuliah, "Lainnya", out error));
         Assert.Equal("Folder tidak ditemukan.", error);
+    }
+
+    [Fact]
+    public void FailedFolderDeleteKeepsItsFiles()
+    {
+        using var v = new TestVault();
+        var kuliah = v.Folders.CreateFolder("Kuliah", null, "Lainnya");
+        v.Docs.ImportFiles([v.Source("a.txt")], "Lainnya", kuliah);
+        using (var conn = new SqliteConnection(AppDatabase.GetConnectionString(v.Root)))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "CREATE TRIGGER tahan BEFORE DELETE ON folders BEGIN SELECT RAISE(ABORT, 'ditahan'); END;";
+            cmd.ExecuteNonQuery();
+        }
+
+        Assert.False(v.Folders.TryDeleteFolder(kuliah, "Lainnya", out var error));
+        Assert.Contains("ditahan", error);
+        Assert.Equal(["a.txt"], v.Names("Lainnya", kuliah));
+        Assert.Equal(1, v.Docs.CountInCategory("Lainnya"));
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Torrerio.Arsip.App.Models;
 using Torrerio.Arsip.App.Services;
 
@@ -28,6 +29,20 @@ public sealed class SettingsServiceTests : IDisposable
         Assert.False(s.IsActivated);
         Assert.True(File.Exists(Path.Combine(_dataHome, "Torrerio.Arsip", "settings.json")));
         Assert.Equal(s.PasswordHash, SettingsService.LoadOrCreate().PasswordHash);
+        // Salted: the same password hashes differently each time; the older unsalted form still verifies.
+        Assert.NotEqual(s.PasswordHash, PasswordHasher.HashPassword("admin"));
+        Assert.True(PasswordHasher.Verify("admin", Convert.ToHexString(SHA256.HashData("admin"u8))));
+    }
+
+    [Fact]
+    public void UnreadableSettingsFileIsNotSavedOver()
+    {
+        var path = Path.Combine(_dataHome, "Torrerio.Arsip", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{\"vaultRootPath\": \"D:/Arsip\", \"isActivated\": tr");
+
+        Assert.False(SettingsService.LoadOrCreate().VaultConfigured);
+        Assert.Equal("{\"vaultRootPath\": \"D:/Arsip\", \"isActivated\": tr", File.ReadAllText(path));
     }
 
     [Fact]

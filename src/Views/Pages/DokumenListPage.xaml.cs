@@ -746,6 +746,14 @@ public partial class DokumenListPage : Page
                         return;
                     }
 
+                    // A folder Ctrl-clicked away is not shown; one still in the selection is.
+                    if (!_selectedFolderIds.Contains(id) &&
+                        _flatFolderItems.FirstOrDefault(tv => tv.Tag is string t && _selectedFolderIds.Contains(t)) is { } still)
+                    {
+                        clicked = still;
+                        id = (string)still.Tag;
+                    }
+
                     _folderId = id;
                     SyncFolderTreeViewSingleSelected(clicked);
                     ApplyFolderSelectionVisuals();
@@ -2649,6 +2657,10 @@ public partial class DokumenListPage : Page
                     MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
+            // The restore target is computed before the deletes, while the deleted subtrees can
+            // still be read. The viewed folder is kept only if it sits in none of them; otherwise
+            // the tree falls back to the root.
+            string? restore = ComputeRestoreFolderIdAfterDeletes(minimalRoots);
             var cachedFolders = App.Folders.ListFolders(_jenis);
             // Roots are deleted deepest first, using a depth snapshot taken once before any
             // delete. If a delete fails, the loop stops and leaves the tree as it was before that
@@ -2663,9 +2675,6 @@ public partial class DokumenListPage : Page
                 }
             }
 
-            // The restore target is computed after the deletes. The viewed folder is kept only if
-            // it sits in none of the deleted subtrees; otherwise the tree falls back to the root.
-            string? restore = ComputeRestoreFolderIdAfterDeletes(minimalRoots);
             MuatFolderTree(restore != null ? new[] { restore } : null);
             return;
         }
@@ -2740,7 +2749,7 @@ public partial class DokumenListPage : Page
         return false;
     }
 
-    /// <summary>Setelah semua <paramref name="rootsDeleted"/> dihapus: pulihkan fokus jika folder yang ditonton masih ada.</summary>
+    /// <summary>Sebelum <paramref name="rootsDeleted"/> dihapus: pulihkan fokus jika folder yang ditonton tidak ikut terhapus.</summary>
     private string? ComputeRestoreFolderIdAfterDeletes(IReadOnlyList<DokumenItem> rootsDeleted)
     {
         var removed = new HashSet<string>(StringComparer.Ordinal);

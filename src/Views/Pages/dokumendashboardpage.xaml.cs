@@ -162,6 +162,9 @@ public partial class DokumenDashboardPage : Page
             }
             catch
             {
+                // A failed search that was not superseded hides the previous query's hits.
+                if (!ct.IsCancellationRequested)
+                    Dispatcher.BeginInvoke(() => ClearVaultSearchResultsUi());
                 return;
             }
 

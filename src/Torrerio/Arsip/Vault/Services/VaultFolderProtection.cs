@@ -50,7 +50,7 @@ public static class VaultFolderProtection
 
     /// <summary>
     /// Mencegah penghapusan folder brankas melalui Explorer/CMD dengan memasang ACL Deny Windows untuk Everyone.
-    /// Menolak ListDirectory, DeleteSubdirectoriesAndFiles, dan Delete, diwariskan ke subfolder dan file di dalamnya.
+    /// Menolak DeleteSubdirectoriesAndFiles dan Delete, diwariskan ke subfolder dan file di dalamnya; isi tetap dapat dibaca.
     /// </summary>
     private static void LockdownRootFolder(DirectoryInfo vaultDir)
     {
@@ -64,7 +64,7 @@ public static class VaultFolderProtection
         // Terapkan akses kontrol Deny secara eksplisit
         var denyRule = new FileSystemAccessRule(
             everyone,
-            FileSystemRights.ListDirectory | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.Delete,
+            FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.Delete,
             InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
             PropagationFlags.None,
             AccessControlType.Deny);
@@ -248,6 +248,9 @@ public static class VaultFolderProtection
                         di.Attributes |= FileAttributes.Hidden | FileAttributes.System;
                     }
 
+                    // A hidden/system copy from an earlier lockdown would make the overwrite fail.
+                    if (File.Exists(targetIco))
+                        File.SetAttributes(targetIco, FileAttributes.Normal);
                     File.Copy(sourceIco, targetIco, overwrite: true);
                     var fi = new FileInfo(targetIco);
                     fi.Attributes |= FileAttributes.Hidden | FileAttributes.System;

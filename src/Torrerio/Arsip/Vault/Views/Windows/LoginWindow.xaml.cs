@@ -25,7 +25,7 @@ public partial class LoginWindow : Window
     {
         InitializeComponent();
         _vaultRoot = vaultRoot ?? Torrerio.Arsip.App.App.Settings.VaultRootPath;
-        // The lock applied on exit denies reading the vault's files, so it is lifted before opening.
+        // The lock applied on exit denies deleting and moving the vault's files, so it is lifted before opening.
         if (VaultFolderProtection.IsFolderLocked(_vaultRoot))
             VaultFolderProtection.ApplyProtection(_vaultRoot);
         // A vault.db made without a password stays without one; only a new vault gets a password.

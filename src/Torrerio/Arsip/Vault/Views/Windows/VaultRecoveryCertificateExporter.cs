@@ -54,7 +54,6 @@ public static class VaultRecoveryCertificateExporter
         try
         {
             string freshKey = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-            VaultKeyManager.SaveRecoveryKeyMapping(root, freshKey);
 
             var cert = new
             {
@@ -64,6 +63,9 @@ public static class VaultRecoveryCertificateExporter
                 exportedAt = DateTime.UtcNow.ToString("o")
             };
             File.WriteAllText(saveFileDialog.FileName, JsonSerializer.Serialize(cert));
+            // The new key replaces the old one only once its certificate is saved, so a failed
+            // write leaves the old certificate valid.
+            VaultKeyManager.SaveRecoveryKeyMapping(root, freshKey);
 
             string vaultPw = Torrerio.Arsip.App.App.SessionVaultPlainPassword ?? Loc.VaultCertificate_TxtPlaceholder;
             string uname = AppAuth.EffectiveUsername;
