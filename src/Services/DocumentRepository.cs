@@ -25,7 +25,7 @@ public sealed class DocumentRepository
     /// <summary>
     /// 256 KiB. It sets how often copy and wipe report progress.
     /// </summary>
-    private const long DeleteChunkProgressMinBytes = 262144;
+    private const long ProgressReportMinBytes = 262144;
 
     private readonly string _vaultRoot;
     private readonly string _connectionString;
@@ -565,7 +565,7 @@ public sealed class DocumentRepository
 
         // The result is not used. Only the effect of loading the category's folders remains.
         App.Folders.ListFolders(category);
-        var relNoExt = new List<(DokumenItem, long)>();
+        var matches = new List<(DokumenItem, long)>();
 
         foreach (var path in Directory.EnumerateFiles(rootDir, "*", SearchOption.AllDirectories))
         {
@@ -597,7 +597,7 @@ public sealed class DocumentRepository
                     UkuranSortBytes = fi.Length,
                     DiperbaruiSortUtcTicks = fi.LastWriteTimeUtc.Ticks
                 };
-                relNoExt.Add((item, item.DiperbaruiSortUtcTicks));
+                matches.Add((item, item.DiperbaruiSortUtcTicks));
             }
             catch
             {
@@ -605,7 +605,7 @@ public sealed class DocumentRepository
             }
         }
 
-        foreach (var x in relNoExt.OrderByDescending(z => z.Item2))
+        foreach (var x in matches.OrderByDescending(z => z.Item2))
         {
             target.Add(x.Item1);
         }
@@ -1042,16 +1042,16 @@ VALUES ($id, $utc);";
             cancellationToken.ThrowIfCancellationRequested();
             var sourcePath = allFiles[i];
             var relFile = Path.GetRelativePath(fullRoot, sourcePath);
-            var idx1 = i + 1;
+            var fileNumber = i + 1;
             // Small imports of 120 files or fewer report every file. Larger ones report the first
             // file, the last file and every 40th. Example: with 1000 files, reports go out at 1,
             // 40, 80 … 1000.
-            if (progress != null && (total <= 120 || idx1 == 1 || idx1 == total || idx1 % 40 == 0))
+            if (progress != null && (total <= 120 || fileNumber == 1 || fileNumber == total || fileNumber % 40 == 0))
             {
                 progress.Report(new ImportDirectoryProgress
                 {
                     Phase = ImportDirectoryPhase.Importing,
-                    CurrentIndex = idx1,
+                    CurrentIndex = fileNumber,
                     TotalFiles = total,
                     CurrentRelativePath = relFile,
                     ImportedSoFar = imported,
@@ -1071,11 +1071,10 @@ VALUES ($id, $utc);";
 
             var fileDir = Path.GetDirectoryName(sourcePath)!;
             var relativeSubdir = Path.GetRelativePath(fullRoot, fileDir);
-            string? parentFolderId = vaultBaseFolderId;
             // Every imported file first gets or creates the folder named after the source root,
             // under the target folder. Then one level is added per directory segment. Example:
             // importing C:\Scan with file C:\Scan\2020\a.pdf puts it in base › Scan › 2020.
-            parentFolderId = folderRepo.GetOrCreateSubfolder(category, parentFolderId, segmentName);
+            string? parentFolderId = folderRepo.GetOrCreateSubfolder(category, vaultBaseFolderId, segmentName);
 
             // Path.GetRelativePath returns "." for files directly in the source root. Those go
             // straight into the root segment folder.
@@ -1100,14 +1099,14 @@ VALUES ($id, $utc);";
             // A new Progress<long> per file captures that file's index, size and the running
             // counts. Because Progress posts its callbacks asynchronously, ImportedSoFar shows the
             // value at the time the callback runs.
-            System.IProgress<long>? fileBytesProgress = progress == null
+            IProgress<long>? fileBytesProgress = progress == null
                 ? null
                 : new Progress<long>(bytesRead =>
                 {
                     progress.Report(new ImportDirectoryProgress
                     {
                         Phase = ImportDirectoryPhase.Importing,
-                        CurrentIndex = idx1,
+                        CurrentIndex = fileNumber,
                         TotalFiles = total,
                         CurrentRelativePath = relFile,
                         ImportedSoFar = imported,
@@ -1325,10 +1324,10 @@ WHERE id = $id AND category = $cat;";
         }
 
         var fileName = Path.GetFileName(storedSrcRel);
-        var folderRepo0 = new FolderRepository(_vaultRoot, _customCategories);
-        var folders0 = folderRepo0.ListFolders(category);
+        var folderRepo = new FolderRepository(_vaultRoot, _customCategories);
+        var folders = folderRepo.ListFolders(category);
         var segCat = VaultStoragePaths.GetCategoryStorageSegment(category, _customCategories);
-        var segFold = VaultStoragePaths.BuildFolderRelativePath(targetFolderId, folders0);
+        var segFold = VaultStoragePaths.BuildFolderRelativePath(targetFolderId, folders);
         var dir = VaultStoragePaths.GetFilesDirectoryForFolder(_vaultRoot, segCat, segFold);
         Directory.CreateDirectory(dir);
         var newId = Guid.NewGuid().ToString("N");
@@ -1374,10 +1373,10 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
         using var cmd = conn.CreateCommand();
         // One $f parameter is created per folder id. An empty set returns early, before an empty
         // IN list could be built.
-        var idl = folderIds.ToList();
+        var folderIdList = folderIds.ToList();
         var sb = new StringBuilder(
             "SELECT id, folder_id FROM documents WHERE category = $cat AND folder_id IN (");
-        for (var i = 0; i < idl.Count; i++)
+        for (var i = 0; i < folderIdList.Count; i++)
         {
             if (i > 0)
             {
@@ -1390,9 +1389,9 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
         sb.Append(')');
         cmd.CommandText = sb.ToString();
         cmd.Parameters.AddWithValue("$cat", category);
-        for (var i = 0; i < idl.Count; i++)
+        for (var i = 0; i < folderIdList.Count; i++)
         {
-            cmd.Parameters.AddWithValue("$f" + i, idl[i]);
+            cmd.Parameters.AddWithValue("$f" + i, folderIdList[i]);
         }
 
         using var r = cmd.ExecuteReader();
@@ -1461,15 +1460,15 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
         }
 
         var extOld = Path.GetExtension(storedRel);
-        var nameUse = newOriginalFileName;
+        var targetName = newOriginalFileName;
         // A new name given without an extension keeps the old extension. Example: renaming
         // "a.docx" to "b" gives "b.docx". A name that already has an extension is used as typed,
         // even if that extension differs.
-        if (string.IsNullOrEmpty(Path.GetExtension(nameUse)) && !string.IsNullOrEmpty(extOld))
+        if (string.IsNullOrEmpty(Path.GetExtension(targetName)) && !string.IsNullOrEmpty(extOld))
         {
             // Path.GetExtension returns the leading dot whenever it finds an extension. Non-empty
             // input therefore takes the first branch.
-            nameUse += extOld.StartsWith('.') ? extOld : "." + extOld;
+            targetName += extOld.StartsWith('.') ? extOld : "." + extOld;
         }
 
         var fullOldPath = metaKeyIsPathOnly
@@ -1484,10 +1483,10 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
             string finalFull;
             // An ordinal ignore-case match means the new name differs from the old one at most in
             // letter case, so no other file can clash with it.
-            if (string.Equals(oldName, nameUse, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(oldName, targetName, StringComparison.OrdinalIgnoreCase))
             {
                 // Names that are exactly the same, ordinal, need no move; the path stays as it is.
-                if (string.Equals(oldName, nameUse, StringComparison.Ordinal))
+                if (string.Equals(oldName, targetName, StringComparison.Ordinal))
                 {
                     finalFull = fullOldPath;
                 }
@@ -1497,19 +1496,19 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
                     // cannot go straight to the new name. The file is moved to a temporary name
                     // with a fresh GUID first, then to the target name. Example: "laporan.pdf" to
                     // "Laporan.pdf".
-                    var tn = Path.Combine(oldFolderAbs, Guid.NewGuid().ToString("N") + ".tmp_rename");
-                    File.Move(fullOldPath, tn);
-                    finalFull = Path.Combine(oldFolderAbs, nameUse);
-                    File.Move(tn, finalFull);
+                    var tempPath = Path.Combine(oldFolderAbs, Guid.NewGuid().ToString("N") + ".tmp_rename");
+                    File.Move(fullOldPath, tempPath);
+                    finalFull = Path.Combine(oldFolderAbs, targetName);
+                    File.Move(tempPath, finalFull);
                 }
             }
             else
             {
                 // Only a different name can collide with an existing file. That file is kept, and
                 // the new name is made unique in the same folder.
-                var nameToUse = File.Exists(Path.Combine(oldFolderAbs, nameUse))
-                    ? VaultStoragePaths.MakeUniqueLeafFileName(oldFolderAbs, nameUse)
-                    : nameUse;
+                var nameToUse = File.Exists(Path.Combine(oldFolderAbs, targetName))
+                    ? VaultStoragePaths.MakeUniqueLeafFileName(oldFolderAbs, targetName)
+                    : targetName;
                 finalFull = Path.Combine(oldFolderAbs, nameToUse);
                 // MakeUniqueLeafFileName can return a name that resolves to the same file as the
                 // source. In that case nothing is moved.
@@ -1858,8 +1857,8 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
     /// </summary>
     private static bool FolderNamesMatch(string nameInDb, string segmentFromDisk)
     {
-        var a = segmentFromDisk.Trim();
-        return a.Length > 0 && string.Equals(nameInDb.Trim(), a, StringComparison.OrdinalIgnoreCase);
+        var trimmedSegment = segmentFromDisk.Trim();
+        return trimmedSegment.Length > 0 && string.Equals(nameInDb.Trim(), trimmedSegment, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -2301,7 +2300,7 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
                     // Progress goes out every 256 KiB, and again once the byte count reaches the
                     // expected length. The extra report after the loop also covers a hint that was
                     // too large or a file that changed size.
-                    if (bytesRead - reportedToProgress >= DeleteChunkProgressMinBytes || bytesRead >= fileLength)
+                    if (bytesRead - reportedToProgress >= ProgressReportMinBytes || bytesRead >= fileLength)
                     {
                         prog.Report(bytesRead);
                         reportedToProgress = bytesRead;
@@ -2365,7 +2364,7 @@ VALUES ($id, '', $rel, $cat, '', 0, $c, $c, $fid);";
                 if (chunkProgress != null)
                 {
                     var wiped = length - rem;
-                    if (wiped - reportedWipe >= DeleteChunkProgressMinBytes || wiped >= length)
+                    if (wiped - reportedWipe >= ProgressReportMinBytes || wiped >= length)
                     {
                         chunkProgress.Report((wiped, length));
                         reportedWipe = wiped;
