@@ -495,14 +495,14 @@ public partial class DokumenListPage : Page
             _folderAnchorItem = null;
             _folderDragPendingIds = null;
             _cachedFolders = new List<FolderRecord>();
-            var teamp = new TreeViewItem
+            var favoritesRoot = new TreeViewItem
             {
                 Header = CreateFolderHeader("Favorit"),
                 Tag = null,
             };
-            FolderTree.Items.Add(teamp);
-            teamp.IsExpanded = true;
-            teamp.IsSelected = true;
+            FolderTree.Items.Add(favoritesRoot);
+            favoritesRoot.IsExpanded = true;
+            favoritesRoot.IsSelected = true;
             _folderId = null;
             ApplyFolderSelectionVisuals();
             MuatUlang();
@@ -1686,8 +1686,8 @@ public partial class DokumenListPage : Page
         Set(CtxBukaExplorerMenu, count == 1);
         Set(CtxArsipkanMenu, count == 1);
         Set(CtxUbahNamaMenu, count == 1);
-        if (CtxSegarkanMenu is { } metCtx)
-            metCtx.IsEnabled = true;
+        if (CtxSegarkanMenu is { } segarkanItem)
+            segarkanItem.IsEnabled = true;
         // Sync is offered only when a single target folder can be resolved. The reason text is
         // dropped here.
         bool hasSyncTarget = TryResolveFolderIdForBerkasSync(out _, out _);
@@ -2300,12 +2300,12 @@ public partial class DokumenListPage : Page
 
             if (!ArchiveCreation.TryCreateArchive(
                     sourcePath, true, dlgF.SelectedFormat,
-                    out string? archivePath, out string? creationError2))
+                    out string? archivePath, out string? creationError))
             {
                 MessageBox.Show(
-                    string.IsNullOrWhiteSpace(creationError2)
+                    string.IsNullOrWhiteSpace(creationError)
                         ? "Gagal membuat arsip."
-                        : "Gagal membuat arsip.\n\n" + creationError2,
+                        : "Gagal membuat arsip.\n\n" + creationError,
                     "Arsipkan", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -2422,9 +2422,9 @@ public partial class DokumenListPage : Page
                 // the first final root name is kept for the message.
                 foreach (string sid in rootIds)
                 {
-                    (_, int locRen, string? finalRoot) =
+                    (_, int renamedInCopy, string? finalRoot) =
                         App.Folders.CopyFolderTo(sid, _jenis, dlg.SelectedParentFolderId);
-                    renamedFolders += locRen;
+                    renamedFolders += renamedInCopy;
                     firstFolderRename ??= finalRoot;
                 }
 
@@ -2853,13 +2853,13 @@ public partial class DokumenListPage : Page
             return;
         // The parent is captured before the prompt opens. A null parent creates the folder at the
         // category root.
-        string? selectedRootIdBeforeEdit = _folderId;
+        string? parentFolderId = _folderId;
         var dlg = new Views.Windows.PromptDialog("Folder baru", "Nama folder (akan dibuat di bawah folder yang sedang dipilih, atau di akar jika \"Akar\" dipilih).", "") { Owner = Window.GetWindow(this) };
         if (dlg.ShowDialog() != true || dlg.Result == null)
             return;
         try
         {
-            string id = App.Folders.CreateFolder(dlg.Result, selectedRootIdBeforeEdit, _jenis);
+            string id = App.Folders.CreateFolder(dlg.Result, parentFolderId, _jenis);
             // The new folder is selected after the rebuild.
             MuatFolderTree(new[] { id });
         }
