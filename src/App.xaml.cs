@@ -42,7 +42,7 @@ public partial class App : Application
         // chosen vault root.
         Directory.CreateDirectory(vaultRoot);
         // As at startup, a new vault without a password may get one in the login window.
-        var loginWindow = new LoginWindow(allowChangeInLoginWindow: !VaultKeyManager.IsVaultProtected(vaultRoot), vaultRoot);
+        var loginWindow = new LoginWindow(allowNewVaultPassword: !VaultKeyManager.IsVaultProtected(vaultRoot), vaultRoot);
         // On cancel nothing is changed: settings, the database password and the repositories keep
         // pointing at the previous vault.
         if (!WaitForVaultLoginAccepted(loginWindow))
@@ -116,9 +116,9 @@ public partial class App : Application
 
         // True means the vault has no password yet, so the login window is allowed to set a new
         // one.
-        var isVaultPasswordSet = !VaultKeyManager.IsVaultProtected(settings.VaultRootPath);
+        var allowNewVaultPassword = !VaultKeyManager.IsVaultProtected(settings.VaultRootPath);
 
-        var vaultLoginWindow = new LoginWindow(isVaultPasswordSet);
+        var vaultLoginWindow = new LoginWindow(allowNewVaultPassword);
         if (!WaitForVaultLoginAccepted(vaultLoginWindow))
         {
             Shutdown();

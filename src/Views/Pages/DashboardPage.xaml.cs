@@ -22,7 +22,7 @@ namespace Torrerio.Arsip.App.Views.Pages;
 public partial class DashboardPage : Page
 {
     /// <summary>Locale Indonesia untuk memisahkan ribuan (.) pada angka statistik.</summary>
-    private static readonly CultureInfo Id = CultureInfo.GetCultureInfo("id-ID");
+    private static readonly CultureInfo IdCulture = CultureInfo.GetCultureInfo("id-ID");
 
     public ObservableCollection<DashboardAgendaPreview> AgendaMendatang { get; } =
         new ObservableCollection<DashboardAgendaPreview>();
@@ -102,11 +102,11 @@ public partial class DashboardPage : Page
     private void TerapkanRingkasan(RingkasanDashboardData d)
     {
         // "N0" with id-ID uses a dot for thousands, e.g. 12345 shows as "12.345".
-        StatTotalDokumen.Text = d.Docs.ToString("N0", Id);
-        StatTotalFolder.Text = d.Folders.ToString("N0", Id);
-        StatKategoriAktif.Text = d.CatDistinct.ToString("N0", Id);
-        StatKategoriKustom.Text = d.CustomReg.ToString("N0", Id);
-        StatTotalTugas.Text = d.Tugas.ToString("N0", Id);
+        StatTotalDokumen.Text = d.Docs.ToString("N0", IdCulture);
+        StatTotalFolder.Text = d.Folders.ToString("N0", IdCulture);
+        StatKategoriAktif.Text = d.CatDistinct.ToString("N0", IdCulture);
+        StatKategoriKustom.Text = d.CustomReg.ToString("N0", IdCulture);
+        StatTotalTugas.Text = d.Tugas.ToString("N0", IdCulture);
         AgendaMendatang.Clear();
         foreach (DashboardAgendaPreview row in d.Agenda)
             AgendaMendatang.Add(row);
@@ -148,8 +148,8 @@ public partial class DashboardPage : Page
 
     private void Favorit_Click(object sender, RoutedEventArgs e)
     {
-        // "__Favorites__" is passed to DokumenListPage as a fixed key in place of a folder name.
-        NavigationService?.Navigate(new DokumenListPage("__Favorites__"));
+        // The favourites key is passed to DokumenListPage in place of a folder name.
+        NavigationService?.Navigate(new DokumenListPage(DocumentCategoryKeys.FavoritesCategoryId));
     }
 
     private void Tugas_Click(object sender, RoutedEventArgs e)
@@ -162,7 +162,7 @@ public partial class DashboardPage : Page
     {
         string path = App.Settings.VaultRootPath;
         
-        // 1. Cek dukungan NTFS terlebih dahulu
+        // Cek dukungan NTFS terlebih dahulu
         try 
         {
             // GetFullPath resolves a relative vault path so GetPathRoot yields a drive root

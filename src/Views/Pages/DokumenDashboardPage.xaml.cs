@@ -462,10 +462,10 @@ public partial class DokumenDashboardPage : Page
         if (cm.PlacementTarget is not Button btn || btn.DataContext is not CustomCategoryRecord rec)
             return;
 
-        var ok = System.Windows.MessageBox.Show(
+        var answer = System.Windows.MessageBox.Show(
             $"Hapus kategori \"{rec.DisplayName}\" dari daftar?\n\nHanya bisa dihapus jika tidak ada dokumen atau folder di kategori ini.",
             "Konfirmasi", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (ok != MessageBoxResult.Yes) return;
+        if (answer != MessageBoxResult.Yes) return;
 
         try
         {

@@ -113,16 +113,16 @@ public partial class ImportProgressWindow : Window
     {
         if (bytes < 1024)
             return $"{bytes:N0} B";
-        double x = bytes;
-        string[] u = ["B", "KB", "MB", "GB", "TB"];
-        var k = 0;
-        while (x >= 1024 && k < u.Length - 1)
+        double size = bytes;
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        var unitIndex = 0;
+        while (size >= 1024 && unitIndex < units.Length - 1)
         {
-            x /= 1024;
-            k++;
+            size /= 1024;
+            unitIndex++;
         }
 
-        return $"{x:0.##} {u[k]}";
+        return $"{size:0.##} {units[unitIndex]}";
     }
 
     public void ApplySync(SyncDiskProgress p)

@@ -41,8 +41,8 @@ public partial class MoveFolderDestinationDialog : Window
         var blocked = new HashSet<string>();
         foreach (var id in movingFolderIds)
         {
-            foreach (var x in App.Folders.CollectFolderAndDescendantIds(category, id))
-                blocked.Add(x);
+            foreach (var descendantId in App.Folders.CollectFolderAndDescendantIds(category, id))
+                blocked.Add(descendantId);
         }
 
         if (movingFolderIds.Count == 1)

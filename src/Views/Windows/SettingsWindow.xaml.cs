@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
     {
         // Any stored language other than "en" (any case) maps to "id", so an unknown or empty
         // setting still selects an item.
-        var code = string.Equals(App.Settings.UiLanguage, "en", StringComparison.OrdinalIgnoreCase) ? "en" : "id";
+        var code = string.Equals(App.Settings.UiLanguage, Loc.LangEn, StringComparison.OrdinalIgnoreCase) ? Loc.LangEn : Loc.LangId;
         foreach (var obj in LanguageCombo.Items)
         {
             if (obj is ComboBoxItem { Tag: string tag } && tag == code)
@@ -79,7 +79,7 @@ public partial class SettingsWindow : Window
         if (LanguageCombo.SelectedItem is ComboBoxItem { Tag: string code })
             Loc.SetLanguage(code, App.Settings);
         else
-            Loc.SetLanguage("id", App.Settings);
+            Loc.SetLanguage(Loc.LangId, App.Settings);
         // Relabels this window right away so any later message box and the controls appear in the
         // chosen language.
         ApplyLocalization();

@@ -34,8 +34,8 @@ public partial class VaultSetupWindow : Window
 
     void Simpan_Click(object sender, RoutedEventArgs e)
     {
-        var p = SelectedPath;
-        if (string.IsNullOrWhiteSpace(p))
+        var path = SelectedPath;
+        if (string.IsNullOrWhiteSpace(path))
         {
             MessageBox.Show("Pilih folder tujuan data.", "Torrerio Arsip", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -45,10 +45,10 @@ public partial class VaultSetupWindow : Window
         {
             // Creates the folder and proves it is writable with a marker file that is deleted
             // right away. DialogResult is only set if all of this succeeds.
-            Directory.CreateDirectory(p);
-            var test = Path.Combine(p, ".torrerio_write_test");
-            File.WriteAllText(test, "ok");
-            File.Delete(test);
+            Directory.CreateDirectory(path);
+            var testFile = Path.Combine(path, ".torrerio_write_test");
+            File.WriteAllText(testFile, "ok");
+            File.Delete(testFile);
             DialogResult = true;
         }
         catch (Exception ex)

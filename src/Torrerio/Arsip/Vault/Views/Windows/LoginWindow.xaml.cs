@@ -13,7 +13,7 @@ namespace Torrerio.Arsip.Vault.Views.Windows;
 /// </summary>
 public partial class LoginWindow : Window
 {
-    readonly bool _allowChangeInLoginWindow;
+    readonly bool _allowNewVaultPassword;
     readonly string _vaultRoot;
 
     public event EventHandler? VaultLoginAccepted;
@@ -21,7 +21,7 @@ public partial class LoginWindow : Window
     /// <summary>Kunci database vault.db; null bila brankas dibuka tanpa kata sandi.</summary>
     public string? DatabasePassword { get; private set; }
 
-    public LoginWindow(bool allowChangeInLoginWindow, string? vaultRoot = null)
+    public LoginWindow(bool allowNewVaultPassword, string? vaultRoot = null)
     {
         InitializeComponent();
         _vaultRoot = vaultRoot ?? Torrerio.Arsip.App.App.Settings.VaultRootPath;
@@ -29,7 +29,7 @@ public partial class LoginWindow : Window
         if (VaultFolderProtection.IsFolderLocked(_vaultRoot))
             VaultFolderProtection.ApplyProtection(_vaultRoot);
         // A vault.db made without a password stays without one; only a new vault gets a password.
-        _allowChangeInLoginWindow = allowChangeInLoginWindow && !File.Exists(Path.Combine(_vaultRoot, "vault.db"));
+        _allowNewVaultPassword = allowNewVaultPassword && !File.Exists(Path.Combine(_vaultRoot, "vault.db"));
         VaultPathBox.Text = _vaultRoot;
 
         if (VaultKeyManager.IsVaultProtected(_vaultRoot))
@@ -37,7 +37,7 @@ public partial class LoginWindow : Window
             InfoBlock.Text = "Brankas ini terlindungi kata sandi. Masukkan kata sandi brankas untuk membukanya.";
             BukaButton.Content = "Buka brankas";
         }
-        else if (_allowChangeInLoginWindow)
+        else if (_allowNewVaultPassword)
         {
             InfoBlock.Text = "Brankas belum memiliki kata sandi. Buat kata sandi brankas baru; kata sandi ini mengenkripsi database brankas.";
             BukaButton.Content = "Buat kata sandi";
@@ -60,7 +60,7 @@ public partial class LoginWindow : Window
     {
         var isProtected = VaultKeyManager.IsVaultProtected(_vaultRoot);
         string? typed = null;
-        if (isProtected || _allowChangeInLoginWindow)
+        if (isProtected || _allowNewVaultPassword)
         {
             Torrerio.Arsip.App.App.TemporaryPassword = null;
             var input = new VaultPasswordInputWindow { Owner = this };

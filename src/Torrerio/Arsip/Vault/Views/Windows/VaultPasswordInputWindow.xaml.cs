@@ -11,13 +11,13 @@ public partial class VaultPasswordInputWindow : Window
 
     private void BtnNext_Click(object sender, RoutedEventArgs e)
     {
-        var p = BoxPassword.Password;
-        if (string.IsNullOrWhiteSpace(p))
+        var password = BoxPassword.Password;
+        if (string.IsNullOrWhiteSpace(password))
         {
             MessageBox.Show("Kata sandi tidak boleh kosong.", "Validasi", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        Torrerio.Arsip.App.App.TemporaryPassword = p;
+        Torrerio.Arsip.App.App.TemporaryPassword = password;
         DialogResult = true;
         Close();
     }
