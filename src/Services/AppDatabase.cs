@@ -20,7 +20,7 @@ public static class AppDatabase
         // A blank or whitespace root resolves to the current directory; otherwise the trimmed root
         // is made absolute, so the same vault always yields the same data source string.
         var path = Path.Combine(Path.GetFullPath(string.IsNullOrWhiteSpace(vaultRoot) ? "." : vaultRoot.Trim()), "vault.db");
-        var b = new SqliteConnectionStringBuilder
+        var builder = new SqliteConnectionStringBuilder
         {
             DataSource = path,
             Mode = SqliteOpenMode.ReadWriteCreate,
@@ -30,9 +30,9 @@ public static class AppDatabase
         // non-empty password makes every connection from this builder use that key.
         if (!string.IsNullOrEmpty(VaultDatabasePassword))
         {
-            b.Password = VaultDatabasePassword;
+            builder.Password = VaultDatabasePassword;
         }
-        return b.ToString();
+        return builder.ToString();
     }
 
     /// <summary>

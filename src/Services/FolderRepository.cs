@@ -339,8 +339,8 @@ public sealed class FolderRepository
             .ToList();
         var segment = VaultStoragePaths.GetCategoryStorageSegment(category, _customCategories);
         // Deleting this one directory afterwards removes every subfolder directory beneath it too.
-        var leafParentRel = VaultStoragePaths.BuildFolderRelativePath(folderId, all);
-        var leafDir = VaultStoragePaths.GetFilesDirectoryForFolder(_vaultRoot, segment, leafParentRel);
+        var folderRel = VaultStoragePaths.BuildFolderRelativePath(folderId, all);
+        var folderDir = VaultStoragePaths.GetFilesDirectoryForFolder(_vaultRoot, segment, folderRel);
 
         var filesToDelete = new List<string>();
         using (var c = new SqliteConnection(_connectionString))
@@ -349,15 +349,13 @@ public sealed class FolderRepository
             using var tx = c.BeginTransaction();
             try
             {
-                var idSet = ordered;
-
                 // The IN list uses one numbered parameter per folder, e.g. three ids give "IN
                 // ($f0,$f1,$f2)".
-                if (idSet.Count > 0)
+                if (ordered.Count > 0)
                 {
                     var sql = new System.Text.StringBuilder(
                         "SELECT id, stored_relative_path FROM documents WHERE category = $cat AND folder_id IN (");
-                    for (var i = 0; i < idSet.Count; i++)
+                    for (var i = 0; i < ordered.Count; i++)
                     {
                         if (i > 0)
                         {
@@ -373,9 +371,9 @@ public sealed class FolderRepository
                         cmd.Transaction = tx;
                         cmd.CommandText = sql.ToString();
                         cmd.Parameters.AddWithValue("$cat", category);
-                        for (var i = 0; i < idSet.Count; i++)
+                        for (var i = 0; i < ordered.Count; i++)
                         {
-                            cmd.Parameters.AddWithValue("$f" + i, idSet[i]);
+                            cmd.Parameters.AddWithValue("$f" + i, ordered[i]);
                         }
 
                         using var r = cmd.ExecuteReader();
@@ -447,11 +445,11 @@ public sealed class FolderRepository
                 }
             }
 
-            if (Directory.Exists(leafDir))
+            if (Directory.Exists(folderDir))
             {
                 try
                 {
-                    Directory.Delete(leafDir, true);
+                    Directory.Delete(folderDir, true);
                 }
                 catch
                 {
@@ -584,7 +582,7 @@ public sealed class FolderRepository
     /// <summary>
     /// Duplicate whole folder tree including all documents. Name clashes at one level get suffixes.
     /// </summary>
-    public (int documentsCopied, int documentsFileRenamed, string? lastRenamedFileName) CopyFolderTo(
+    public (int documentsCopied, int documentsFileRenamed, string? firstRenamedFileName) CopyFolderTo(
         string sourceFolderId,
         string category,
         string? targetParentId)
@@ -605,15 +603,15 @@ public sealed class FolderRepository
             throw new InvalidOperationException("Tidak dapat menyalin folder ke dirinya sendiri.");
         }
 
-        var setSub = CollectFolderAndDescendantIds(category, sourceFolderId);
-        if (targetParentId is not null && setSub.Contains(targetParentId))
+        var subtreeIds = CollectFolderAndDescendantIds(category, sourceFolderId);
+        if (targetParentId is not null && subtreeIds.Contains(targetParentId))
         {
             throw new InvalidOperationException("Tidak dapat menyalin folder ke dalam subfolder miliknya sendiri.");
         }
 
         // Shallowest first, so each parent's clone exists in folderIdMap before its children are
         // copied.
-        var ordered = setSub.OrderBy(id => FolderDepthFromRecords(id, allFolders)).ToList();
+        var ordered = subtreeIds.OrderBy(id => FolderDepthFromRecords(id, allFolders)).ToList();
         var folderIdMap = new Dictionary<string, string>();
         var docRepo = new DocumentRepository(_vaultRoot, _customCategories);
 
@@ -641,29 +639,29 @@ public sealed class FolderRepository
             allFolders = ListFolders(category);
         }
 
-        var toDup = docRepo.ListDocumentsInFolderIds(category, setSub);
+        var toDup = docRepo.ListDocumentsInFolderIds(category, subtreeIds);
         var docs = 0;
         var renamedFiles = 0;
-        string? lastName = null;
-        foreach (var (docId, oldFl) in toDup)
+        string? firstRenamedFileName = null;
+        foreach (var (docId, oldFolderId) in toDup)
         {
             // Documents whose folder has no clone are skipped.
-            if (!folderIdMap.TryGetValue(oldFl, out var newFl))
+            if (!folderIdMap.TryGetValue(oldFolderId, out var newFolderId))
             {
                 continue;
             }
 
-            var r = docRepo.CopyDocumentToFolder(docId, category, newFl);
+            var r = docRepo.CopyDocumentToFolder(docId, category, newFolderId);
             docs++;
             if (r.WasRenamedDueToConflict)
             {
                 renamedFiles++;
-                // Keeps only the first renamed file name, despite the variable's name.
-                lastName ??= r.FinalFileName;
+                // Keeps only the first renamed file name.
+                firstRenamedFileName ??= r.FinalFileName;
             }
         }
 
-        return (docs, renamedFiles, lastName);
+        return (docs, renamedFiles, firstRenamedFileName);
     }
 
     private static string EnsureUniqueFolderNameAmongSiblings(
@@ -671,13 +669,12 @@ public sealed class FolderRepository
         string? parentId,
         List<FolderRecord> all)
     {
-        var baseN = desiredName;
         var n = 0;
         while (true)
         {
             // Suffixes count up from 1: "Nama", then "Nama (1)", "Nama (2)", until no sibling
             // matches ignoring case.
-            var trial = n == 0 ? baseN : $"{baseN} ({n})";
+            var trial = n == 0 ? desiredName : $"{desiredName} ({n})";
             if (all.Any(f =>
                     f.ParentId == parentId
                     && string.Equals(f.Name, trial, StringComparison.OrdinalIgnoreCase)))

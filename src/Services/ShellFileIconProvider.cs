@@ -73,19 +73,18 @@ public static class ShellFileIconProvider
             return cached;
         }
 
-        var tempPath = Path.GetFileName(fileName);
-        if (string.IsNullOrEmpty(tempPath))
+        var probeFileName = Path.GetFileName(fileName);
+        if (string.IsNullOrEmpty(probeFileName))
         {
-            tempPath = "file" + (string.IsNullOrEmpty(ext) ? ".bin" : ext);
+            probeFileName = "file" + (string.IsNullOrEmpty(ext) ? ".bin" : ext);
         }
 
         // Path palsu tetap membawa ekstensi; icon umum dikembalikan dengan SHGFI_USEFILEATTRIBUTES.
-        var probe = @"C:\fake\" + tempPath;
+        var probe = @"C:\fake\" + probeFileName;
 
         var shinfo = new Shfileinfo();
         const uint flags = ShgfiIcon | ShgfiSmallicon | ShgfiUsefileattributes;
-        var n = (uint)Marshal.SizeOf(shinfo);
-        _ = SHGetFileInfo(probe, FileAttributeNormal, ref shinfo, n, flags);
+        _ = SHGetFileInfo(probe, FileAttributeNormal, ref shinfo, (uint)Marshal.SizeOf(shinfo), flags);
         if (shinfo.hIcon == IntPtr.Zero)
         {
             var fb = GetFallback();
@@ -158,13 +157,13 @@ public static class ShellFileIconProvider
             return cached;
         }
 
-        var tempPath = Path.GetFileName(fileName);
-        if (string.IsNullOrEmpty(tempPath))
+        var probeFileName = Path.GetFileName(fileName);
+        if (string.IsNullOrEmpty(probeFileName))
         {
-            tempPath = "file" + (string.IsNullOrEmpty(ext) ? ".bin" : ext);
+            probeFileName = "file" + (string.IsNullOrEmpty(ext) ? ".bin" : ext);
         }
 
-        var probe = @"C:\fake\" + tempPath;
+        var probe = @"C:\fake\" + probeFileName;
         var shinfo = new Shfileinfo();
         const uint flags = ShgfiIcon | ShgfiUsefileattributes;
         _ = SHGetFileInfo(probe, FileAttributeNormal, ref shinfo, (uint)Marshal.SizeOf(shinfo), flags);

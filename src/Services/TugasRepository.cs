@@ -212,11 +212,11 @@ public sealed class TugasRepository
         while (r.Read())
         {
             var judul = r.GetString(0);
-            var wu = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            var waktuUtc = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             list.Add(new DashboardAgendaPreview
             {
                 Judul = judul,
-                WaktuTampil = wu.ToLocalTime().ToString("ddd, dd MMM yyyy HH:mm", new CultureInfo("id-ID")),
+                WaktuTampil = waktuUtc.ToLocalTime().ToString("ddd, dd MMM yyyy HH:mm", new CultureInfo("id-ID")),
             });
         }
 
@@ -268,11 +268,11 @@ public sealed class TugasRepository
             while (r.Read())
             {
                 var judul = r.GetString(0);
-                var wu = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                var waktuUtc = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 list.Add(new DashboardAgendaPreview
                 {
                     Judul = judul,
-                    WaktuTampil = wu.ToLocalTime().ToString("ddd, dd MMM yyyy HH:mm", new CultureInfo("id-ID")),
+                    WaktuTampil = waktuUtc.ToLocalTime().ToString("ddd, dd MMM yyyy HH:mm", new CultureInfo("id-ID")),
                 });
             }
         }

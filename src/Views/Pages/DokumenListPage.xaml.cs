@@ -2416,22 +2416,22 @@ public partial class DokumenListPage : Page
                 return;
             try
             {
-                int renamedFolders = 0;
-                string? firstFolderRename = null;
+                int renamedFiles = 0;
+                string? firstRenamedFileName = null;
                 // Every folder is copied even after renames. Renamed counts are summed, and only
-                // the first final root name is kept for the message.
+                // the first renamed file name is kept for the message.
                 foreach (string sid in rootIds)
                 {
-                    (_, int renamedInCopy, string? finalRoot) =
+                    (_, int renamedInCopy, string? renamedFileName) =
                         App.Folders.CopyFolderTo(sid, _jenis, dlg.SelectedParentFolderId);
-                    renamedFolders += renamedInCopy;
-                    firstFolderRename ??= finalRoot;
+                    renamedFiles += renamedInCopy;
+                    firstRenamedFileName ??= renamedFileName;
                 }
 
                 MuatFolderTree(string.IsNullOrEmpty(_folderId) ? null : new[] { _folderId });
 
-                if (renamedFolders > 0)
-                    NotifyIfCopyFolderHadRenames(renamedFolders, firstFolderRename);
+                if (renamedFiles > 0)
+                    NotifyIfCopyFolderHadRenames(renamedFiles, firstRenamedFileName);
                 else
                     MessageBox.Show(
                         rootIds.Count == 1
